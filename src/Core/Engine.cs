@@ -197,7 +197,7 @@ public sealed class Engine
                 break;
 
             case RuleKind.List:
-                if (r.List == ListMode.PairsCsv)
+                if (r.List == ListMode.Pairs)
                     ready.Pairs = ParsePairs(r.Text);
                 else
                     ready.Names = Rule.Lines(r.Text).Select(l => l.Trim()).ToArray();
