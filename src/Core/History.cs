@@ -1,0 +1,103 @@
+using System.IO;
+using System.Text;
+
+namespace Moniker.Core;
+
+/// <summary>Runs a batch and records it; checks and carries out undo; exports the history.</summary>
+public static class History
+{
+    /// <summary>Renames, copies or moves the plan's files, and records the batch once every step is done.</summary>
+    public static RenameResult Run(Db db, Plan plan, IReadOnlyList<Rule> rules, CancellationToken ct, Action<int, int> progress)
+    {
+        var mode = plan.Options.Mode;
+        // Recorded in the order the Renamer places them, deepest first, so undo can go the other way.
+        var placed = plan.Ops.OrderByDescending(o => o.From.Count(c => c == '\\')).Select(o => (o.From, o.To, o.IsDir)).ToList();
+        return Renamer.Execute(plan.Ops, mode, ct, progress, () =>
+            db.AddBatch(Parent(plan.Ops.Select(o => o.From)), mode, mode == ActionMode.Rename ? "" : plan.Options.Dest.Trim(),
+                        Rule.Save(rules), placed));
+    }
+
+    /// <summary>The folder that holds all the paths.</summary>
+    static string Parent(IEnumerable<string> paths)
+    {
+        string? common = null;
+        foreach (var p in paths)
+        {
+            var dir = Path.GetDirectoryName(p) ?? "";
+            common ??= dir;
+            while (common.Length > 0 && !string.Equals(dir, common, StringComparison.OrdinalIgnoreCase)
+                   && !dir.StartsWith(Path.TrimEndingDirectorySeparator(common) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                common = Path.GetDirectoryName(common) ?? "";
+        }
+        return common ?? "";
+    }
+
+    /// <summary>How many files of the batch undo can put back, and how many it cannot.</summary>
+    public static (int Safe, int Skipped) Check(Db db, long batchId)
+    {
+        var pending = db.BatchItems(batchId).Where(i => i.State != "restored").ToList();
+        var safe = pending.Count(i => Native.Exists(i.Dst, i.IsDir) && !Native.Exists(i.Src));
+        return (safe, pending.Count - safe);
+    }
+
+    /// <summary>
+    /// Puts back every file that is still where the batch left it and whose old name is free, last
+    /// placed first, so a renamed folder is back before the files in it.
+    /// </summary>
+    public static UndoReport Undo(Db db, long batchId)
+    {
+        var report = new UndoReport();
+        var restored = new List<long>();
+        foreach (var item in db.BatchItems(batchId).Where(i => i.State != "restored").Reverse())
+        {
+            string why;
+            if (!Native.Exists(item.Dst, item.IsDir)) why = "it is no longer where Moniker left it";
+            else if (Native.Exists(item.Src)) why = Path.GetFileName(item.Src) + " is taken again";
+            else
+            {
+                var code = Native.Move(item.Dst, item.Src, ignoreReadOnly: true);
+                if (code == 0)
+                {
+                    restored.Add(item.Id);
+                    report.Back[item.Dst] = item.Src;
+                    continue;
+                }
+                why = Native.Explain(code);
+            }
+            report.Left.Add((item.Dst, why));
+        }
+        report.Restored = restored.Count;
+        if (restored.Count > 0) db.MarkRestored(batchId, restored);
+        Folders.Forget();
+        return report;
+    }
+
+    /// <summary>Writes every recorded file of every batch. Returns the rows written.</summary>
+    public static int ExportCsv(Db db, string path) =>
+        Csv.Write(path, ["Batch", "Date", "Action", "Old path", "New path", "State"],
+            db.Batches().SelectMany(b => db.BatchItems(b.Id).Select(i => new[]
+            {
+                b.Id.ToString(), Fmt.Local(b.Ts).ToString("yyyy-MM-dd HH:mm:ss"), b.Mode.ToString(), i.Src, i.Dst, i.State,
+            })));
+}
+
+public static class Csv
+{
+    /// <summary>The list as the preview shows it, one line a row. Returns the rows written.</summary>
+    public static int Preview(IReadOnlyList<FileItem> items, string path) =>
+        Write(path, ["Current name", "New name", "Folder", "Status"],
+              items.Select(i => new[] { i.Name, i.Outcome.NewName, i.Folder, i.StatusText }));
+
+    /// <summary>A CSV file that Excel opens as it is: UTF-8 with a byte order mark, quoted where needed.</summary>
+    public static int Write(string path, string[] header, IEnumerable<string[]> rows)
+    {
+        var n = 0;
+        using var w = new StreamWriter(path, false, new UTF8Encoding(true));
+        w.WriteLine(Line(header));
+        foreach (var row in rows) { w.WriteLine(Line(row)); n++; }
+        return n;
+
+        static string Line(string[] cells) => string.Join(",", cells.Select(c =>
+            c.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? "\"" + c.Replace("\"", "\"\"") + "\"" : c));
+    }
+}
