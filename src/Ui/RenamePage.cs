@@ -354,7 +354,7 @@ public sealed class RenamePage : PageBase {
             var file = Kit.AskCsvFile("Moniker preview");
             if (file is null) return;
             try { Session.Say($"Saved {Csv.Preview(Session.Items, file):N0} rows to {file}."); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Session.Say("Could not save: " + ex.Message, bad: true); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Session.Say("Could not save: " + ex.Message, problem: true); }
         };
 
         var foot = new DockPanel();
@@ -806,7 +806,7 @@ public sealed class RenamePage : PageBase {
 
     void SavePreset() {
         if (!Session.Allowed()) return;
-        if (Session.Rules.Count == 0) { Session.Say("Add at least one rule before saving a preset.", bad: true); return; }
+        if (Session.Rules.Count == 0) { Session.Say("Add at least one rule before saving a preset.", problem: true); return; }
         var name = NameDialog.Ask(Window.GetWindow(this), "Save these rules as a preset",
             "The preset keeps every rule in the stack, switched on or off as it is now.", "",
             "Save", n => Session.Data.PresetExists(n) ? "A preset of that name exists and will be replaced." : null);
@@ -886,7 +886,7 @@ public sealed class RenamePage : PageBase {
             // reason is shown and the loop ends.
             if (Session.Plan?.Blocker is { Length: 0 }) continue;
             Session.Say("With that file left out the rest needs another look: " +
-                (Session.Plan?.Blocker ?? "nothing is left to rename."), bad: true);
+                (Session.Plan?.Blocker ?? "nothing is left to rename."), problem: true);
             return;
         }
     }

@@ -226,7 +226,7 @@ public sealed class RuleEditor
                     Row("How many", Number(() => _r.Count, v => _r.Count = v, 0, 10000));
                     Row("", Check("Count from the end of the name", () => _r.FromEnd, v => _r.FromEnd = v));
                 }
-                else if (_r.Remove is RemoveMode.UpTo or RemoveMode.After)
+                else if (_r.Remove is RemoveMode.Before or RemoveMode.After)
                 {
                     Row("The text", Text(() => _r.Text, v => _r.Text = v));
                     Row("", Check("Remove the text itself too", () => _r.Inclusive, v => _r.Inclusive = v));
@@ -365,17 +365,17 @@ public sealed class RuleEditor
                         // box.
                         if (info.Length > 20_000_000)
                         {
-                            Session.Say("That file is too large to be a list of names.", error: true);
+                            Session.Say("That file is too large to be a list of names.", problem: true);
                             return;
                         }
                         // Setting the text raises TextChanged, which stores the list in the rule.
                         list.Text = File.ReadAllText(d.FileName);
                     }
                     catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-                    { Session.Say("The list could not be read: " + e.Message, error: true); }
+                    { Session.Say("The list could not be read: " + e.Message, problem: true); }
                 };
                 Row("", load);
-                if (_r.List == ListMode.Replace)
+                if (_r.List == ListMode.Pairs)
                     Note("One file per line: the name it has now, then the name it should get. The two may be separated by a tab (as pasted from Excel), a comma, a semicolon, a bar or an arrow. Files that are not in the list are left alone.");
                 else
                 {
