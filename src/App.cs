@@ -1,6 +1,7 @@
 using System.IO;
 using System.Windows;
-using System.Windows.Threading;
+using System.Windows.Controls;
+using System.Windows.Markup;
 using Moniker.Core;
 using Moniker.Ui;
 
@@ -20,6 +21,11 @@ public sealed class App : Application
         var i = Array.IndexOf(_args, "--theme");
         if (i >= 0 && i + 1 < _args.Length && _args[i + 1] is "light" or "dark") { _theme = _args[i + 1]; ThemeForced = true; }
         Kit.ApplyTheme(_theme ?? "system");
+        // A list with nothing chosen shows its Tag as a prompt, as "Add a rule…" does.
+        Resources[typeof(ComboBox)] = XamlReader.Parse(
+            "<Style TargetType=\"ComboBox\" xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><Style.Triggers>" +
+            "<Trigger Property=\"SelectedIndex\" Value=\"-1\"><Setter Property=\"IsEditable\" Value=\"True\"/><Setter Property=\"IsReadOnly\" Value=\"True\"/>" +
+            "<Setter Property=\"Text\" Value=\"{Binding Tag, RelativeSource={RelativeSource Self}}\"/></Trigger></Style.Triggers></Style>");
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         DispatcherUnhandledException += (_, e) => Log.Write("Unhandled: " + e.Exception);
         Startup += (_, _) => Start();

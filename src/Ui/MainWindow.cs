@@ -105,6 +105,21 @@ public sealed class MainWindow : Window
         _frame.Children.Add(nav);
         _frame.Children.Add(_host);
 
+        // Files and folders dropped anywhere on the window go to the Rename page's list.
+        AllowDrop = true;
+        DragOver += (_, e) =>
+        {
+            if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
+            e.Effects = DragDropEffects.Copy;
+            e.Handled = true;
+        };
+        Drop += (_, e) =>
+        {
+            if (Content != _frame || e.Data.GetData(DataFormats.FileDrop) is not string[] paths) return;
+            Show("Rename");
+            Rename.AddPaths(paths);
+        };
+
         Kit.Navigate = Show;
         Licensing.Changed += Gate;
         Gate();
