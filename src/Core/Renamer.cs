@@ -158,8 +158,8 @@ public static class Renamer
                         do { aside = Path.Combine(dir, $"~mnk{tag}-{serial++}.tmp"); }
                         while (Native.Exists(aside));
 
-                        // The final argument stays false here, so a file set aside never lands on
-                        // an existing name.
+                        // Native.Move never lands on an existing name; the final argument (ignore
+                        // read-only) stays false here.
                         int err = Native.Move(op.From, aside, false);
                         if (err != 0) throw new Stop(op.Index, op.From, err, Native.Explain(err));
                         // Indexed by position within this level, so parked[i] pairs with slice[i]
@@ -177,8 +177,8 @@ public static class Renamer
                         ct.ThrowIfCancellationRequested();
                         var op = slice[i];
                         EnsureFolder(Path.GetDirectoryName(op.To), op.Index);
-                        // Files may land on a name that a file of this batch has just left.
-                        // Folders are passed false.
+                        // Files may land on a name that a file of this batch has just left, read-only
+                        // or not. Folders are passed false.
                         int err = Native.Move(parked[i], op.To, !op.IsDir);
                         if (err != 0) throw new Stop(op.Index, op.From, err, Native.Explain(err));
                         Did(StepKind.Move, parked[i], op.To);

@@ -7,16 +7,13 @@ public sealed class HistoryTests : IDisposable
     readonly Temp _t = new();
     public void Dispose() => _t.Dispose();
 
-    static Plan Preview(IReadOnlyList<FileItem> items, PlanOptions options, params Rule[] rules) =>
-        Planner.Build(items, rules, options, CancellationToken.None, (_, _) => { });
-
     [Fact]
     public void RunCheckAndUndoWhatIsStillThere()
     {
         using var db = new Db();
         var items = new[] { _t.Item("a.txt"), _t.Item("b.txt"), _t.Item("c.txt") };
         var rules = new[] { new Rule { Kind = RuleKind.Insert, Text = "new-" } };
-        var result = History.Run(db, Preview(items, new PlanOptions(), rules), rules, CancellationToken.None, (_, _) => { });
+        var result = History.Run(db, Temp.Preview(items, new PlanOptions(), rules), rules, CancellationToken.None, (_, _) => { });
         Assert.True(result.Ok);
         Assert.Equal(3, result.Done);
 
@@ -45,7 +42,7 @@ public sealed class HistoryTests : IDisposable
         using var db = new Db();
         var items = new[] { _t.Item("in/a.txt") };
         var options = new PlanOptions { Mode = ActionMode.Move, Dest = _t.At("out"), Subfolder = "{folder}" };
-        Assert.True(History.Run(db, Preview(items, options), [], CancellationToken.None, (_, _) => { }).Ok);
+        Assert.True(History.Run(db, Temp.Preview(items, options), [], CancellationToken.None, (_, _) => { }).Ok);
         Assert.Equal("in/a.txt", Temp.Read(_t.At("out/in/a.txt")));
 
         var report = History.Undo(db, db.LastUndoable()!.Id);
@@ -66,7 +63,7 @@ public sealed class HistoryTests : IDisposable
         Assert.EndsWith(",Rename,\"/f/a, b.txt\",\"/f/\"\"c\"\".txt\",renamed", lines[1]);
 
         var items = new List<FileItem> { _t.Item("one.txt"), _t.Item("two.txt") };
-        var plan = Preview(items, new PlanOptions(), new Rule { Kind = RuleKind.Replace, Text = "one", With = "1" });
+        var plan = Temp.Preview(items, new PlanOptions(), new Rule { Kind = RuleKind.Replace, Text = "one", With = "1" });
         for (var i = 0; i < items.Count; i++) items[i].Show(plan.Outcomes[i], true);
         Assert.Equal(2, Csv.Preview(items, file));
         Assert.Equal(["Current name,New name,Folder,Status", $"one.txt,1.txt,{_t.Dir},New name", $"two.txt,two.txt,{_t.Dir},Unchanged"],

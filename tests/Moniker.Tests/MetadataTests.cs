@@ -61,8 +61,7 @@ public sealed class MetadataTests : IDisposable
 
         // The preview reads what the rules need and names the files by it.
         items = [new FileItem(new FileInfo(photo)), new FileItem(new FileInfo(song))];
-        var plan = Planner.Build(items, [new Rule { Kind = RuleKind.Template, Text = "{taken:yyyy}{camera}{artist}{track}", Missing = Missing.Empty }],
-                                 new PlanOptions(), CancellationToken.None, (_, _) => { });
+        var plan = Temp.Preview(items, new PlanOptions(), new Rule { Kind = RuleKind.Template, Text = "{taken:yyyy}{camera}{artist}{track}", Missing = Missing.Empty });
         Assert.Equal(["2022Canon EOS.jpg", "Band03.mp3"], plan.Outcomes.Select(o => o.NewName));
     }
 }

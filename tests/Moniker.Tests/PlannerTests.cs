@@ -7,9 +7,6 @@ public sealed class PlannerTests : IDisposable
     readonly Temp _t = new();
     public void Dispose() => _t.Dispose();
 
-    static Plan Build(IReadOnlyList<FileItem> items, PlanOptions options, params Rule[] rules) =>
-        Planner.Build(items, rules, options, CancellationToken.None, (_, _) => { });
-
     static Rule Whole(string template) => new() { Kind = RuleKind.Template, Text = template };
 
     [Fact]
@@ -18,7 +15,7 @@ public sealed class PlannerTests : IDisposable
         var items = new[] { _t.Item("apple.txt"), _t.Item("berry.txt"), _t.Item("kiwi.txt"), _t.Item("plum.txt") };
         items[3].SetTicked(false);
         var broken = new Rule { Kind = RuleKind.Replace, Regex = true, Text = "(" };
-        var plan = Build(items, new PlanOptions(), new Rule { Kind = RuleKind.Replace, Text = "e", With = "3" }, broken);
+        var plan = Temp.Preview(items, new PlanOptions(), new Rule { Kind = RuleKind.Replace, Text = "e", With = "3" }, broken);
 
         Assert.Equal([1, 1, 0, 5], plan.Outcomes.Select(o => o.Status));
         Assert.Equal(["appl3.txt", "b3rry.txt", "kiwi.txt", "plum.txt"], plan.Outcomes.Select(o => o.NewName));
@@ -26,7 +23,7 @@ public sealed class PlannerTests : IDisposable
         Assert.Equal("A rule has a problem: mend it or switch it off.", plan.Blocker);
 
         broken.On = false;
-        plan = Build(items, new PlanOptions(), new Rule { Kind = RuleKind.Replace, Text = "e", With = "3" }, broken);
+        plan = Temp.Preview(items, new PlanOptions(), new Rule { Kind = RuleKind.Replace, Text = "e", With = "3" }, broken);
         Assert.Equal("", plan.Blocker);
         Assert.Equal((2, 1, 0, 0, 1), (plan.Renamed, plan.Unchanged, plan.Problems, plan.Skipped, plan.LeftOut));
         Assert.Equal([new Op(0, items[0].Path, _t.At("appl3.txt"), false), new Op(1, items[1].Path, _t.At("b3rry.txt"), false)], plan.Ops);
@@ -35,7 +32,7 @@ public sealed class PlannerTests : IDisposable
         Assert.Equal(("b", "e", "rry.txt", "b", "3", "rry.txt"),
                      (items[1].OldPre, items[1].OldMid, items[1].OldSuf, items[1].NewPre, items[1].NewMid, items[1].NewSuf));
 
-        plan = Build(items, new PlanOptions(), Whole("{name}"));
+        plan = Temp.Preview(items, new PlanOptions(), Whole("{name}"));
         Assert.Equal("There is nothing to rename: no file gets a new name.", plan.Blocker);
     }
 
@@ -44,23 +41,23 @@ public sealed class PlannerTests : IDisposable
     {
         _t.File("x.txt");
         var items = new[] { _t.Item("a.txt"), _t.Item("b.txt") };
-        var plan = Build(items, new PlanOptions(), Whole("y"));
+        var plan = Temp.Preview(items, new PlanOptions(), Whole("y"));
         Assert.Equal([Problem.None, Problem.Clash], plan.Outcomes.Select(o => o.Problem));
         Assert.Equal("1 file has a problem: change the rules or leave them out.", plan.Blocker);
 
-        plan = Build(items, new PlanOptions(), Whole("X"));
+        plan = Temp.Preview(items, new PlanOptions(), Whole("X"));
         Assert.Equal([Problem.Taken, Problem.Taken], plan.Outcomes.Select(o => o.Problem));
 
-        plan = Build(items, new PlanOptions { AutoResolve = true }, Whole("x"));
+        plan = Temp.Preview(items, new PlanOptions { AutoResolve = true }, Whole("x"));
         Assert.Equal(["x (2).txt", "x (3).txt"], plan.Outcomes.Select(o => o.NewName));
         Assert.Equal((2, 2, ""), (plan.Resolved, plan.Renamed, plan.Blocker));
         Assert.All(plan.Outcomes, o => Assert.Equal(4, o.Status));
 
         // Names this batch frees are no clash: two files may swap.
-        plan = Build(items, new PlanOptions(), new Rule { Kind = RuleKind.List, Text = "a.txt|b.txt\nb.txt|a.txt" });
+        plan = Temp.Preview(items, new PlanOptions(), new Rule { Kind = RuleKind.List, Text = "a.txt|b.txt\nb.txt|a.txt" });
         Assert.Equal(("", 2), (plan.Blocker, plan.Renamed));
         // A copy frees nothing.
-        plan = Build(items, new PlanOptions { Mode = ActionMode.Copy, Dest = _t.Dir }, new Rule { Kind = RuleKind.List, Text = "a.txt|b.txt" });
+        plan = Temp.Preview(items, new PlanOptions { Mode = ActionMode.Copy, Dest = _t.Dir }, new Rule { Kind = RuleKind.List, Text = "a.txt|b.txt" });
         Assert.Equal(Problem.Taken, plan.Outcomes[0].Problem);
     }
 
@@ -73,7 +70,7 @@ public sealed class PlannerTests : IDisposable
         File.SetLastWriteTime(undated, new DateTime(2020, 1, 2));
         var items = new[] { dated, new FileItem(new FileInfo(undated)) };
         var options = new PlanOptions { Mode = ActionMode.Move, Dest = _t.At("out"), Subfolder = @"{taken:yyyy}\{taken:MM}" };
-        string[] Targets() => Build(items, options).Outcomes.Select(o => o.Target.Length > 0 ? Path.GetRelativePath(_t.Dir, o.Target) : o.Text).ToArray();
+        string[] Targets() => Temp.Preview(items, options).Outcomes.Select(o => o.Target.Length > 0 ? Path.GetRelativePath(_t.Dir, o.Target) : o.Text).ToArray();
 
         Assert.Equal(["out/2023/04/dated.jpg", "Skipped: no date taken"], Targets());
         options.SubfolderMissing = Missing.Fallback;
@@ -82,12 +79,12 @@ public sealed class PlannerTests : IDisposable
         Assert.Equal(["out/2023/04/dated.jpg", "out/undated.jpg"], Targets());
 
         options.Dest = " ";
-        Assert.Equal("Choose the folder to move the files into.", Build(items, options).Blocker);
+        Assert.Equal("Choose the folder to move the files into.", Temp.Preview(items, options).Blocker);
         options.Subfolder = "{nonsense}";
-        Assert.StartsWith("The subfolders cannot be made: ", Build(items, options).Blocker);
+        Assert.StartsWith("The subfolders cannot be made: ", Temp.Preview(items, options).Blocker);
 
         var folder = new FileItem(Directory.CreateDirectory(_t.At("in/sub")));
-        var plan = Build([folder], new PlanOptions { Mode = ActionMode.Copy, Dest = _t.At("out") });
+        var plan = Temp.Preview([folder], new PlanOptions { Mode = ActionMode.Copy, Dest = _t.At("out") });
         Assert.Equal(Problem.FolderCannotMove, plan.Outcomes[0].Problem);
     }
 
@@ -95,7 +92,7 @@ public sealed class PlannerTests : IDisposable
     [InlineData("a?b"), InlineData("name."), InlineData("name "), InlineData("CON"), InlineData("lpt1.backup"), InlineData("tab\there")]
     public void NameWindowsCannotTakeIsAProblem(string name)
     {
-        var plan = Build([_t.Item("a.txt")], new PlanOptions(), new Rule { Kind = RuleKind.Template, Text = name, Part = Part.Both });
+        var plan = Temp.Preview([_t.Item("a.txt")], new PlanOptions(), new Rule { Kind = RuleKind.Template, Text = name, Part = Part.Both });
         Assert.Equal(Problem.BadName, plan.Outcomes[0].Problem);
     }
 }

@@ -26,6 +26,10 @@ public sealed class Temp : IDisposable
 
     public FileItem Item(string relative) => new(new FileInfo(File(relative)));
 
+    /// <summary>The preview, as the Rename page has it worked out.</summary>
+    public static Plan Preview(IReadOnlyList<FileItem> items, PlanOptions options, params Rule[] rules) =>
+        Planner.Build(items, rules, options, CancellationToken.None, (_, _) => { });
+
     public static string Read(string path) => System.IO.File.ReadAllText(path);
 
     public void Dispose()
