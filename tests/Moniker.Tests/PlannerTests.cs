@@ -34,6 +34,9 @@ public sealed class PlannerTests : IDisposable
 
         plan = Temp.Preview(items, new PlanOptions(), Whole("{name}"));
         Assert.Equal("There is nothing to rename: no file gets a new name.", plan.Blocker);
+        plan = Temp.Preview(items, new PlanOptions(), Rule.New(RuleKind.Photo));
+        Assert.Equal([3, 3, 3, 5], plan.Outcomes.Select(o => o.Status));
+        Assert.Equal("Skipped: no date taken", plan.Outcomes[0].Text);
     }
 
     [Fact]
