@@ -14,13 +14,12 @@ public sealed class App : Application
     public static bool ThemeForced { get; private set; }
 
     readonly string[] _args = Environment.GetCommandLineArgs().Skip(1).ToArray();
-    string? _theme;
 
     public void InitializeComponent()
     {
         var i = Array.IndexOf(_args, "--theme");
-        if (i >= 0 && i + 1 < _args.Length && _args[i + 1] is "light" or "dark") { _theme = _args[i + 1]; ThemeForced = true; }
-        Kit.ApplyTheme(_theme ?? "system");
+        ThemeForced = i >= 0 && i + 1 < _args.Length && _args[i + 1] is "light" or "dark";
+        Kit.ApplyTheme(ThemeForced ? _args[i + 1] : "system");
         // A list with nothing chosen shows its Tag as a prompt, as "Add a rule…" does.
         Resources[typeof(ComboBox)] = XamlReader.Parse(
             "<Style TargetType=\"ComboBox\" xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><Style.Triggers>" +

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
 using System.IO;
 
 namespace Moniker.Core;
@@ -21,10 +22,7 @@ public sealed class FileItem : INotifyPropertyChanged
     public FileItem(FileSystemInfo info)
     {
         IsDir = info is DirectoryInfo;
-        Path = info.FullName.TrimEnd(System.IO.Path.DirectorySeparatorChar);
-        Name = info.Name;
-        (Stem, Ext) = Split(Name, IsDir);
-        Folder = System.IO.Path.GetDirectoryName(Path) ?? "";
+        At(info.FullName.TrimEnd(System.IO.Path.DirectorySeparatorChar));
         Size = info is FileInfo f ? f.Length : 0;
         Modified = info.LastWriteTime;
         Created = info.CreationTime;
@@ -127,12 +125,19 @@ public sealed class FileItem : INotifyPropertyChanged
     /// <summary>The row follows its file to a new path.</summary>
     public void Moved(string newPath)
     {
-        Path = newPath;
-        Name = System.IO.Path.GetFileName(newPath);
-        (Stem, Ext) = Split(Name, IsDir);
-        Folder = System.IO.Path.GetDirectoryName(newPath) ?? "";
+        At(newPath);
         Tip = Path;
         Changed();
+    }
+
+    /// <summary>The path and the names taken from it.</summary>
+    [MemberNotNull(nameof(Path), nameof(Name), nameof(Stem), nameof(Ext), nameof(Folder))]
+    void At(string path)
+    {
+        Path = path;
+        Name = System.IO.Path.GetFileName(path);
+        (Stem, Ext) = Split(Name, IsDir);
+        Folder = System.IO.Path.GetDirectoryName(path) ?? "";
     }
 
     /// <summary>Every binding of the row reads its value again.</summary>

@@ -11,7 +11,7 @@ public static class History
     {
         var mode = plan.Options.Mode;
         // Recorded in the order the Renamer places them, deepest first, so undo can go the other way.
-        var placed = plan.Ops.OrderByDescending(o => o.From.Count(c => c == '\\')).Select(o => (o.From, o.To, o.IsDir)).ToList();
+        var placed = plan.Ops.OrderByDescending(o => Renamer.Depth(o.From)).Select(o => (o.From, o.To, o.IsDir)).ToList();
         return Renamer.Execute(plan.Ops, mode, ct, progress, () =>
             db.AddBatch(Parent(plan.Ops.Select(o => o.From)), mode, mode == ActionMode.Rename ? "" : plan.Options.Dest.Trim(),
                         Rule.Save(rules), placed));
@@ -35,10 +35,19 @@ public static class History
     /// <summary>How many files of the batch undo can put back, and how many it cannot.</summary>
     public static (int Safe, int Skipped) Check(Db db, long batchId)
     {
-        var pending = db.BatchItems(batchId).Where(i => i.State != "restored").ToList();
-        var safe = pending.Count(i => Native.Exists(i.Dst, i.IsDir) && !Native.Exists(i.Src));
+        var pending = Pending(db, batchId);
+        var safe = pending.Count(i => Blocked(i) is null);
         return (safe, pending.Count - safe);
     }
+
+    /// <summary>The batch's items that have not been put back yet, in the order they were placed.</summary>
+    static List<BatchItem> Pending(Db db, long batchId) => db.BatchItems(batchId).Where(i => i.State != "restored").ToList();
+
+    /// <summary>Why an item cannot be put back, or null when it is still where the batch left it and its old name is free.</summary>
+    static string? Blocked(BatchItem item) =>
+        !Native.Exists(item.Dst, item.IsDir) ? "it is no longer where Moniker left it"
+        : Native.Exists(item.Src) ? Path.GetFileName(item.Src) + " is taken again"
+        : null;
 
     /// <summary>
     /// Puts back every file that is still where the batch left it and whose old name is free, last
@@ -48,12 +57,10 @@ public static class History
     {
         var report = new UndoReport();
         var restored = new List<long>();
-        foreach (var item in db.BatchItems(batchId).Where(i => i.State != "restored").Reverse())
+        foreach (var item in Enumerable.Reverse(Pending(db, batchId)))
         {
-            string why;
-            if (!Native.Exists(item.Dst, item.IsDir)) why = "it is no longer where Moniker left it";
-            else if (Native.Exists(item.Src)) why = Path.GetFileName(item.Src) + " is taken again";
-            else
+            var why = Blocked(item);
+            if (why is null)
             {
                 var code = Native.Move(item.Dst, item.Src, ignoreReadOnly: true);
                 if (code == 0)

@@ -25,8 +25,8 @@ public static class Native
         if (!string.Equals(from, to, StringComparison.OrdinalIgnoreCase) && Exists(to)) return 183;
         if (Directory.Exists(from)) return Try(() => Directory.Move(from, to));
         if (!File.Exists(from)) return Directory.Exists(Path.GetDirectoryName(from)) ? 2 : 3;
-        var attributes = File.GetAttributes(from);
-        var readOnly = ignoreReadOnly && attributes.HasFlag(FileAttributes.ReadOnly);
+        var attributes = ignoreReadOnly ? File.GetAttributes(from) : FileAttributes.Normal;
+        var readOnly = attributes.HasFlag(FileAttributes.ReadOnly);
         return Try(() =>
         {
             if (readOnly) File.SetAttributes(from, attributes & ~FileAttributes.ReadOnly);

@@ -37,7 +37,7 @@ public static class Renamer
     /// Counts backslashes only, so a path written with forward slashes counts as depth zero and is
     /// set aside with the top level.
     /// </summary>
-    private static int Depth(string path)
+    internal static int Depth(string path)
     {
         int d = 0;
         foreach (char c in path)
