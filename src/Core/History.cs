@@ -35,48 +35,86 @@ public static class History
     /// <summary>How many files of the batch undo can put back, and how many it cannot.</summary>
     public static (int Safe, int Skipped) Check(Db db, long batchId)
     {
-        var pending = Pending(db, batchId);
-        var safe = pending.Count(i => Blocked(i) is null);
-        return (safe, pending.Count - safe);
+        var why = Blocked(Pending(db, batchId));
+        var safe = why.Count(w => w is null);
+        return (safe, why.Length - safe);
     }
 
     /// <summary>The batch's items that have not been put back yet, in the order they were placed.</summary>
     static List<BatchItem> Pending(Db db, long batchId) => db.BatchItems(batchId).Where(i => i.State != "restored").ToList();
 
-    /// <summary>Why an item cannot be put back, or null when it is still where the batch left it and its old name is free.</summary>
-    static string? Blocked(BatchItem item) =>
-        !Native.Exists(item.Dst, item.IsDir) ? "it is no longer where Moniker left it"
-        : Native.Exists(item.Src) ? Path.GetFileName(item.Src) + " is taken again"
-        : null;
+    /// <summary>
+    /// Why each item cannot be put back, or null when it can: it is still where the batch left it (a file
+    /// in a folder of the batch is found where that folder is now) and its old name is free, or held only
+    /// by itself under another case or by another item of the batch that goes back too.
+    /// </summary>
+    static string?[] Blocked(List<BatchItem> items)
+    {
+        var why = new string?[items.Count];
+        var dirs = Enumerable.Range(0, items.Count).Where(f => items[f].IsDir).ToList();
+        for (var changed = true; changed;)
+        {
+            changed = false;
+            var leaving = new HashSet<string>(items.Where((_, n) => why[n] is null).Select(i => i.Dst), StringComparer.OrdinalIgnoreCase);
+            for (var n = 0; n < items.Count; n++)
+            {
+                if (why[n] is not null) continue;
+                // The batch placed a folder after the files in it, so undo puts it back before them.
+                string Now(string path) => dirs.Where(f => f > n && why[f] is null).Aggregate(path, (p, f) =>
+                    p.StartsWith(items[f].Src + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? items[f].Dst + p[items[f].Src.Length..] : p);
+                var item = items[n];
+                why[n] = !Native.Exists(Now(item.Dst), item.IsDir) ? "it is no longer where Moniker left it"
+                    : Native.Exists(Now(item.Src)) && !leaving.Contains(item.Src) ? Path.GetFileName(item.Src) + " is taken again"
+                    : null;
+                changed |= why[n] is not null;
+            }
+        }
+        return why;
+    }
 
     /// <summary>
-    /// Puts back every file that is still where the batch left it and whose old name is free, last
-    /// placed first, so a renamed folder is back before the files in it.
+    /// Puts back every file that <see cref="Blocked"/> lets go back, last placed first, so a renamed folder
+    /// is back before the files in it. One whose old name another file of the batch still holds is set
+    /// aside until that file has gone back, so swapped and chained names go back too.
     /// </summary>
     public static UndoReport Undo(Db db, long batchId)
     {
         var report = new UndoReport();
         var restored = new List<long>();
-        foreach (var item in Enumerable.Reverse(Pending(db, batchId)))
+        var items = Pending(db, batchId);
+        var why = Blocked(items);
+        var aside = new List<(BatchItem Item, string Temp)>();
+        for (var n = items.Count - 1; n >= 0; n--)
         {
-            var why = Blocked(item);
-            if (why is null)
+            var item = items[n];
+            if (why[n] is null)
             {
-                var code = Native.Move(item.Dst, item.Src, ignoreReadOnly: true);
-                if (code == 0)
-                {
-                    restored.Add(item.Id);
-                    report.Back[item.Dst] = item.Src;
-                    continue;
-                }
-                why = Native.Explain(code);
+                var to = Native.Exists(item.Src) && !string.Equals(item.Src, item.Dst, StringComparison.OrdinalIgnoreCase)
+                    ? Path.Combine(Path.GetDirectoryName(item.Dst)!, $"~mnk{Guid.NewGuid():N}.tmp") : item.Src;
+                var code = Native.Move(item.Dst, to, ignoreReadOnly: true);
+                if (code != 0) why[n] = Native.Explain(code);
+                else if (to == item.Src) Back(item);
+                else aside.Add((item, to));
             }
-            report.Left.Add((item.Dst, why));
+            if (why[n] is { } reason) report.Left.Add((item.Dst, reason));
+        }
+        foreach (var (item, temp) in aside)
+        {
+            var code = Native.Move(temp, item.Src, ignoreReadOnly: true);
+            if (code == 0) { Back(item); continue; }
+            Native.Move(temp, item.Dst, ignoreReadOnly: true);
+            report.Left.Add((item.Dst, Native.Explain(code)));
         }
         report.Restored = restored.Count;
         if (restored.Count > 0) db.MarkRestored(batchId, restored);
         Folders.Forget();
         return report;
+
+        void Back(BatchItem item)
+        {
+            restored.Add(item.Id);
+            report.Back[item.Dst] = item.Src;
+        }
     }
 
     /// <summary>Writes every recorded file of every batch. Returns the rows written.</summary>

@@ -37,6 +37,30 @@ public sealed class HistoryTests : IDisposable
     }
 
     [Fact]
+    public void SwappedAndChainedNamesAreUndoneWhole()
+    {
+        using var db = new Db();
+        string[] names = ["a.txt", "b.txt", "file 1.txt", "file 2.txt"];
+        var rules = new[] { new Rule { Kind = RuleKind.List, Text = "a.txt|b.txt\nb.txt|a.txt\nfile 1.txt|file 2.txt\nfile 2.txt|file 3.txt" } };
+        var plan = Temp.Preview(names.Select(_t.Item).ToArray(), new PlanOptions(), rules);
+        Assert.True(History.Run(db, plan, rules, CancellationToken.None, (_, _) => { }).Ok);
+        Assert.Equal("a.txt", Temp.Read(_t.At("b.txt")));
+        var id = db.Batches().Single().Id;
+
+        // A file of another's on the first old name of the chain holds back the whole chain.
+        _t.File("file 1.txt", "another");
+        Assert.Equal((2, 2), History.Check(db, id));
+        File.Delete(_t.At("file 1.txt"));
+        Assert.Equal((4, 0), History.Check(db, id));
+
+        var report = History.Undo(db, id);
+        Assert.Equal((4, 0), (report.Restored, report.Left.Count));
+        Assert.All(names, n => Assert.Equal(n, Temp.Read(_t.At(n))));
+        Assert.Equal(names.Length, Directory.GetFiles(_t.Dir).Length);
+        Assert.Equal("undone", db.GetBatch(id)!.Status);
+    }
+
+    [Fact]
     public void MoveIsUndoneFromTheDestination()
     {
         using var db = new Db();
