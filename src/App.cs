@@ -1,7 +1,5 @@
 using System.IO;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Markup;
 using Moniker.Core;
 using Moniker.Ui;
 
@@ -20,11 +18,6 @@ public sealed class App : Application
         var i = Array.IndexOf(_args, "--theme");
         ThemeForced = i >= 0 && i + 1 < _args.Length && _args[i + 1] is "light" or "dark";
         Kit.ApplyTheme(ThemeForced ? _args[i + 1] : "system");
-        // A list with nothing chosen shows its Tag as a prompt, as "Add a rule…" does.
-        Resources[typeof(ComboBox)] = XamlReader.Parse(
-            "<Style TargetType=\"ComboBox\" xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><Style.Triggers>" +
-            "<Trigger Property=\"SelectedIndex\" Value=\"-1\"><Setter Property=\"IsEditable\" Value=\"True\"/><Setter Property=\"IsReadOnly\" Value=\"True\"/>" +
-            "<Setter Property=\"Text\" Value=\"{Binding Tag, RelativeSource={RelativeSource Self}}\"/></Trigger></Style.Triggers></Style>");
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         DispatcherUnhandledException += (_, e) => Log.Write("Unhandled: " + e.Exception);
         Startup += (_, _) => Start();
