@@ -52,10 +52,14 @@ public static class History
     {
         var why = new string?[items.Count];
         var dirs = Enumerable.Range(0, items.Count).Where(f => items[f].IsDir).ToList();
+        var leaving = new HashSet<string>(items.Select(i => i.Dst), StringComparer.OrdinalIgnoreCase);
+        // A blocked item can block others in turn, so the loop runs again; the disk is read once.
+        var seen = new Dictionary<(string, bool?), bool>();
+        bool On(string path, bool? isDir = null) => seen.TryGetValue((path, isDir), out var on) ? on
+            : seen[(path, isDir)] = isDir is { } dir ? Native.Exists(path, dir) : Native.Exists(path);
         for (var changed = true; changed;)
         {
             changed = false;
-            var leaving = new HashSet<string>(items.Where((_, n) => why[n] is null).Select(i => i.Dst), StringComparer.OrdinalIgnoreCase);
             for (var n = 0; n < items.Count; n++)
             {
                 if (why[n] is not null) continue;
@@ -63,10 +67,12 @@ public static class History
                 string Now(string path) => dirs.Where(f => f > n && why[f] is null).Aggregate(path, (p, f) =>
                     p.StartsWith(items[f].Src + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ? items[f].Dst + p[items[f].Src.Length..] : p);
                 var item = items[n];
-                why[n] = !Native.Exists(Now(item.Dst), item.IsDir) ? "it is no longer where Moniker left it"
-                    : Native.Exists(Now(item.Src)) && !leaving.Contains(item.Src) ? Path.GetFileName(item.Src) + " is taken again"
+                why[n] = !On(Now(item.Dst), item.IsDir) ? "it is no longer where Moniker left it"
+                    : On(Now(item.Src)) && !leaving.Contains(item.Src) ? Path.GetFileName(item.Src) + " is taken again"
                     : null;
-                changed |= why[n] is not null;
+                if (why[n] is null) continue;
+                leaving.Remove(item.Dst);
+                changed = true;
             }
         }
         return why;
