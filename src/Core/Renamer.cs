@@ -143,8 +143,9 @@ public static class Renamer
                 int serial = 0;
                 // Groups are taken from the deepest level first, and each level is set aside and
                 // then placed before the next level starts. That way a folder never moves while
-                // files beneath it are still waiting to be placed.
-                foreach (var level in ops.GroupBy(o => Depth(o.From)).OrderByDescending(g => g.Key))
+                // files beneath it are still waiting to be placed. A move holds no folders, and its
+                // files may land on names that files of any level leave, so it is one level.
+                foreach (var level in ops.GroupBy(o => mode == ActionMode.Move ? 0 : Depth(o.From)).OrderByDescending(g => g.Key))
                 {
                     var slice = level.ToList();
                     for (int i = 0; i < slice.Count; i++)
@@ -218,6 +219,10 @@ public static class Renamer
         }
         finally
         {
+            // A batch that went through is marked done, so a journal that cannot be deleted below
+            // is not put back by Recover.
+            if (result.Ok && journal is not null)
+                try { journal.WriteLine("done"); } catch (IOException) { }
             journal?.Dispose();
             // Kept whenever anything is stranded, so Recover can try again on a later start.
             if (journalPath is not null && result.Stranded.Count == 0)
@@ -325,9 +330,11 @@ public static class Renamer
                 foreach (var line in File.ReadAllLines(file))
                 {
                     var parts = line.Split('\t');
+                    // A batch that went through ends in "done" and has nothing to put back.
+                    if (line == "done") steps.Clear();
                     // A line cut short by a crash has fewer than three fields and is skipped. Copy
                     // steps are read but never reversed.
-                    if (parts.Length == 3)
+                    else if (parts.Length == 3)
                         steps.Add(new Step(parts[0] == "M" ? StepKind.Move
                                          : parts[0] == "C" ? StepKind.Copy : StepKind.MakeDir,
                                            parts[1], parts[2]));

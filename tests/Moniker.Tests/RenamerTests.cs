@@ -15,6 +15,16 @@ public sealed class RenamerTests : IDisposable
         Assert.True(r.Ok);
         Assert.Equal(("b.txt", "a.txt"), (Temp.Read(a), Temp.Read(b)));
         Assert.Empty(Directory.GetFiles(Paths.JournalDir));
+
+        // A journal that could not be deleted after the batch went through is not put back later.
+        var held = Paths.JournalDir + "-held";
+        r = Renamer.Execute([new Op(0, a, b, false), new Op(1, b, a, false)], ActionMode.Rename,
+                            commit: () => Directory.Move(Paths.JournalDir, held));
+        Directory.Move(held, Paths.JournalDir);
+        Assert.True(r.Ok);
+        Assert.Equal(0, Renamer.Recover().Restored);
+        Assert.Equal(("a.txt", "b.txt"), (Temp.Read(a), Temp.Read(b)));
+        Assert.Empty(Directory.GetFiles(Paths.JournalDir));
     }
 
     [Fact]
@@ -27,6 +37,13 @@ public sealed class RenamerTests : IDisposable
         Assert.Equal(("a.txt", "a.txt"), (Temp.Read(a), Temp.Read(_t.At("out/2024/x.txt"))));
         Assert.False(File.Exists(b));
         Assert.Equal("b.txt", Temp.Read(_t.At("moved/deep/y.txt")));
+
+        // A file from a subfolder moves onto the name of a file that moves on. Depth counts
+        // backslashes, so here the backslash in the name makes the subfolder.
+        string deep = _t.File("sub\\c.txt"), d = _t.File("d.txt");
+        var chain = Renamer.Execute([new Op(2, deep, d, false), new Op(3, d, _t.At("moved/d.txt"), false)], ActionMode.Move);
+        Assert.True(chain.Ok);
+        Assert.Equal(("sub\\c.txt", "d.txt"), (Temp.Read(d), Temp.Read(_t.At("moved/d.txt"))));
     }
 
     [Fact]
