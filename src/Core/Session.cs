@@ -273,6 +273,7 @@ namespace Moniker.Core
             Plan = null;
             Settled = false;
             Previewing = false;
+            SetDoing("");
             if (hadItems) ListChanged?.Invoke();
             PlanChanged?.Invoke();
         }
