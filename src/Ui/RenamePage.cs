@@ -784,8 +784,8 @@ public sealed class RenamePage : PageBase {
         rules.Insert(to, rule);
         // The open card follows the moved rule. Otherwise the open index shifts by one when the
         // move passes over it, so the same rule stays open.
-        _open = _open == from ? to : _open;
-        if (_open != to) {
+        if (_open == from) _open = to;
+        else {
             if (from < _open && to >= _open) _open--;
             else if (from > _open && to <= _open) _open++;
         }
