@@ -108,8 +108,9 @@ public static class History
         {
             var code = Native.Move(temp, item.Src, ignoreReadOnly: true);
             if (code == 0) { Back(item); continue; }
-            Native.Move(temp, item.Dst, ignoreReadOnly: true);
-            report.Left.Add((item.Dst, Native.Explain(code)));
+            // Listed where it stays: back where the batch left it, or else still under its temporary name.
+            var back = Native.Move(temp, item.Dst, ignoreReadOnly: true);
+            report.Left.Add((back == 0 ? item.Dst : temp, Native.Explain(code)));
         }
         report.Restored = restored.Count;
         if (restored.Count > 0) db.MarkRestored(batchId, restored);
