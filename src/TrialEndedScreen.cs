@@ -296,7 +296,7 @@ public sealed class TrialEndedScreen : Grid
         var presets = Path.Combine(folder, "Moniker presets " + stamp + ".monikerpreset");
         var history = Path.Combine(folder, "Moniker rename history " + stamp + ".csv");
 
-        var presetCount = Presets.Export(Session.Data.Presets_(), presets);
+        var presetCount = Presets.Export(Session.Data.LoadPresets(), presets);
         var rowCount    = History.ExportCsv(Session.Data, history);
 
         return $"Saved {Fmt.Count(presetCount, "preset", "presets")} and {Fmt.Count(rowCount, "history row", "history rows")} to {folder}.";

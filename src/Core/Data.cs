@@ -85,7 +85,7 @@ CREATE INDEX IF NOT EXISTS batch_items_batch ON batch_items (batch_id);");
 
   // ---- presets ------------------------------------------------------------------------------------------
 
-  public List<Preset> Presets_()
+  public List<Preset> LoadPresets()
   {
     var r = new List<Preset>();
     lock (_gate)

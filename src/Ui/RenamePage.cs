@@ -293,7 +293,7 @@ public sealed class RenamePage : PageBase {
             // Presets are listed again each time the dropdown opens, so presets saved or replaced
             // since the last opening show up.
             _presets.Items.Clear();
-            foreach (var saved in Session.Data.Presets_())
+            foreach (var saved in Session.Data.LoadPresets())
                 _presets.Items.Add(new ComboBoxItem { Content = saved.Name, Tag = saved });
         };
         _presets.SelectionChanged += (_, _) => {

@@ -286,7 +286,7 @@ public sealed class PresetsPage : PageBase
         _list.Children.Clear();
         // The preset list is captured once per Refresh and reused by Export all, so export matches
         // what is on screen until the next Refresh.
-        var presets = Session.Data.Presets_();
+        var presets = Session.Data.LoadPresets();
 
         var import = new Button { Content = "Import presets…" };
         import.Click += (_, _) =>

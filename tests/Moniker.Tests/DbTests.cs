@@ -12,12 +12,12 @@ public sealed class DbTests : IDisposable
     {
         using (var db = new Db())
         {
-            Assert.Equal(Presets.BuiltIn.Select(p => p.Name).Order(), db.Presets_().Select(p => p.Name).Order());
-            Assert.All(db.Presets_(), p => Assert.True(p.BuiltIn));
-            db.DeletePreset(db.Presets_()[0].Id);
+            Assert.Equal(Presets.BuiltIn.Select(p => p.Name).Order(), db.LoadPresets().Select(p => p.Name).Order());
+            Assert.All(db.LoadPresets(), p => Assert.True(p.BuiltIn));
+            db.DeletePreset(db.LoadPresets()[0].Id);
         }
         using var again = new Db();
-        Assert.Equal(Presets.BuiltIn.Count - 1, again.Presets_().Count);
+        Assert.Equal(Presets.BuiltIn.Count - 1, again.LoadPresets().Count);
     }
 
     [Fact]
@@ -27,7 +27,7 @@ public sealed class DbTests : IDisposable
         var rules = Rule.Save([Rule.New(RuleKind.Number)]);
         db.SavePreset(" Mine ", "[]");
         db.SavePreset("MINE", rules);
-        var mine = Assert.Single(db.Presets_(), p => !p.BuiltIn);
+        var mine = Assert.Single(db.LoadPresets(), p => !p.BuiltIn);
         Assert.Equal(("Mine", rules), (mine.Name, mine.Rules));
         Assert.True(db.PresetExists("mine "));
         db.DeletePreset(mine.Id);
@@ -84,13 +84,13 @@ public sealed class DbTests : IDisposable
         using (var db = new Db())
         {
             db.SavePreset("Mine", Rule.Save([new Rule { Kind = RuleKind.Replace, Text = "a", With = "b", Occur = Occur.Last }]));
-            Assert.Equal(1, Presets.Export(db.Presets_().Where(p => !p.BuiltIn).ToList(), file));
+            Assert.Equal(1, Presets.Export(db.LoadPresets().Where(p => !p.BuiltIn).ToList(), file));
         }
 
         Paths.Init(["--data", _t.At("fresh")]);
         using var fresh = new Db();
         Assert.Equal(["Mine"], Presets.Import(fresh, file));
-        var rule = Assert.Single(Rule.Load(fresh.Presets_().Single(p => p.Name == "Mine").Rules));
+        var rule = Assert.Single(Rule.Load(fresh.LoadPresets().Single(p => p.Name == "Mine").Rules));
         Assert.Equal((RuleKind.Replace, "a", "b", Occur.Last), (rule.Kind, rule.Text, rule.With, rule.Occur));
 
         Assert.Throws<InvalidDataException>(() => Presets.Import(fresh, _t.File("x.json", "{\"rules\": []}")));
