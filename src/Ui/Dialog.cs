@@ -117,12 +117,12 @@ public class Dialog : Window
             });
 
             // At most twelve names per reason are listed; the rest are counted in the line below.
-            foreach (var (Name, _) in group.Take(12))
+            foreach (var (name, _) in group.Take(12))
             {
                 // Entries with an empty name still count in the heading but get no line.
-                if (Name.Length > 0)
+                if (name.Length > 0)
                 {
-                    list.Children.Add(Kit.T(Name, 12, Kit.Dim, false, false));
+                    list.Children.Add(Kit.T(name, 12, Kit.Dim, false, false));
                 }
             }
 

@@ -109,7 +109,7 @@ public sealed class NameDialog : Dialog
 
         dialog._name.Text = initial;
 
-        dialog._name.TextChanged += (_, _) => dialog.Show_();
+        dialog._name.TextChanged += (_, _) => dialog.ShowWarning();
 
         panel.Children.Add(Kit.T(lead, 13, Kit.Dim, false, true));
         panel.Children.Add(new Border { Height = 10 });
@@ -119,7 +119,7 @@ public sealed class NameDialog : Dialog
         panel.Children.Add(dialog._note);
 
         // Run once before showing so an initial value that needs a warning shows it at once.
-        dialog.Show_();
+        dialog.ShowWarning();
 
         dialog.Loaded += (_, _) =>
         {
@@ -130,7 +130,7 @@ public sealed class NameDialog : Dialog
         return dialog.ShowDialog() != true ? null : dialog.Value;
     }
 
-    private void Show_()
+    private void ShowWarning()
     {
         // An empty value gets no warning; the confirm button is refused for it instead.
         var warning = Value.Length == 0 ? null : _warn.Invoke(Value);
