@@ -38,7 +38,7 @@ public static class Presets
         if (root is not JsonObject file || file["moniker"]?.ToString() != "presets" || file["presets"] is not JsonArray list)
             throw new InvalidDataException(NotPresets);
 
-        var read = new List<(string, List<Rule>)>();
+        var read = new List<(string Name, List<Rule> Rules)>();
         foreach (var p in list)
         {
             var name = (p as JsonObject)?["name"]?.ToString().Trim() ?? "";
@@ -47,6 +47,6 @@ public static class Presets
             read.Add((name, Rule.Load(rules.ToJsonString())));
         }
         foreach (var (name, rules) in read) db.SavePreset(name, Rule.Save(rules));
-        return read.Select(r => r.Item1).ToList();
+        return read.Select(r => r.Name).ToList();
     }
 }

@@ -279,7 +279,7 @@ public sealed class RenamePage : PageBase {
         // at the first check.
         _addRule.SelectionChanged += (_, _) => {
             if (_addRule.SelectedIndex < 0) return;
-            var kind = Rule.Titles[_addRule.SelectedIndex].Item1;
+            var kind = Rule.Titles[_addRule.SelectedIndex].Kind;
             _addRule.SelectedIndex = -1;
             if (!Session.Allowed()) return;
             Session.Rules.Add(Rule.New(kind));
