@@ -283,8 +283,8 @@ public static class Renamer
             {
                 case StepKind.Move:
                     // a step is only recorded once its move succeeded, so moving back undoes it.
-                    int e1 = Native.Move(s.B, s.A, ignoreReadOnly: true);
-                    if (e1 != 0) stranded.Add($"{s.B} could not be put back as {s.A}: {Native.Explain(e1)}");
+                    int err = Native.Move(s.B, s.A, ignoreReadOnly: true);
+                    if (err != 0) stranded.Add($"{s.B} could not be put back as {s.A}: {Native.Explain(err)}");
                     break;
                 case StepKind.Copy:
                     try { File.Delete(s.B); }

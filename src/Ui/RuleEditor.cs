@@ -430,14 +430,14 @@ public sealed class RuleEditor
     {
         // the tester starts with the names that are being renamed, so the user tries
         // the pattern on something real; what was typed here before is remembered
-        var cleaned = Session.Data.LoadSettings();
+        var settings = Session.Data.LoadSettings();
         // The first included file gives a real name to try the pattern on. When no file is
         // included, starting is empty.
         string starting = Session.Items.FirstOrDefault(i => i.Included)?.Stem ?? "";
         var sample = Kit.Input(0, "Type or paste any name to try the pattern on.");
         // The order is: what was typed here last time, then the first included name, then a
         // made-up example name.
-        sample.Text = cleaned.RegexSample.Length > 0 ? cleaned.RegexSample
+        sample.Text = settings.RegexSample.Length > 0 ? settings.RegexSample
             : starting.Length > 0 ? starting : "Holiday 2024 (edited) IMG_0412";
         var matches = new TextBlock { FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Foreground = Kit.Fg };
         var result = Kit.T("", 12.5, Kit.Dim, italic: true);

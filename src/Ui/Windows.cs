@@ -41,7 +41,7 @@ public sealed class FailureDialog : Dialog
             var list = new StackPanel();
             // At most 40 stranded names are listed so the dialog stays small; with 57 stranded, 40
             // names are shown followed by "…and 17 more".
-            foreach (var name2 in r.Stranded.Take(40)) list.Children.Add(Kit.T(name2, 12, Kit.Dim));
+            foreach (var line in r.Stranded.Take(40)) list.Children.Add(Kit.T(line, 12, Kit.Dim));
             if (r.Stranded.Count > 40) list.Children.Add(Kit.T($"…and {r.Stranded.Count - 40:N0} more", 12, Kit.Faint, false, false));
             kids.Add(Kit.T("The files renamed before this one were put back, except these, which could not be. Moniker will try again the next time it starts.", 13, Kit.Bad));
             kids.Add(Box(new ScrollViewer { Content = list, MaxHeight = 220, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }));
