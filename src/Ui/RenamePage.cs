@@ -404,7 +404,7 @@ public sealed class RenamePage : PageBase {
     }
 
     /// <summary>Adds files and folders to the list; for folders the user is asked what to take from them.</summary>
-    public async void AddPaths(System.Collections.Generic.IReadOnlyList<string> paths, bool ask = true) {
+    public async void AddPaths(IReadOnlyList<string> paths, bool ask = true) {
         // Returns without doing anything when the session refuses, while a batch is running, or
         // when the list is empty.
         if (!Session.Allowed() || Session.Busy || paths.Count == 0) return;
@@ -412,10 +412,9 @@ public sealed class RenamePage : PageBase {
         var folders = paths.Count(Directory.Exists);
         if (folders > 0) {
             var remembered = Session.Data.LoadSettings();
-            // Rebuilds the remembered choice from three saved flags: files 1, subfolders 2,
-            // folders 4. When nothing was saved and there is no asking, it falls back to files
-            // only.
-            var saved = (AddWhat)((remembered.AddFiles ? 1 : 0) | (remembered.AddSubfolders ? 2 : 0) | (remembered.AddFolders ? 4 : 0));
+            // Rebuilds the remembered choice from three saved flags. When nothing was saved and
+            // there is no asking, it falls back to files only.
+            var saved = (remembered.AddFiles ? AddWhat.Files : 0) | (remembered.AddSubfolders ? AddWhat.Subfolders : 0) | (remembered.AddFolders ? AddWhat.Folders : 0);
             if (!ask) what = saved == AddWhat.None ? AddWhat.Files : saved;
             else {
                 var chosen = AddFolderDialog.Ask(Window.GetWindow(this), folders);
@@ -853,7 +852,7 @@ public sealed class RenamePage : PageBase {
         _rename.IsEnabled = canApply;
         _rename.Content = plan is not null && !Session.Settled && plan.Renamed > 0
             ? name + " " + Fmt.Count(plan.Renamed, "file", "files")
-            : (object)name;
+            : name;
         _rename.ToolTip = canApply ? "Nothing is ever overwritten, and Undo puts every name back." : (plan is not null && !Session.Settled ? plan.Blocker : null);
         // Lets the tooltip explain why the button is disabled.
         ToolTipService.SetShowOnDisabled(_rename, true);

@@ -76,7 +76,7 @@ public sealed class RuleEditor
     {
         var box = Kit.Input(width, tip);
         box.Text = get();
-        if (width > 0) box.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        if (width > 0) box.HorizontalAlignment = HorizontalAlignment.Left;
         box.TextChanged += (_, _) => { set(box.Text); _changed(); };
         return box;
     }
@@ -84,7 +84,7 @@ public sealed class RuleEditor
     TextBox Number(Func<int> get, Action<int> set, int min, int max)
     {
         var box = Kit.Input(70);
-        box.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        box.HorizontalAlignment = HorizontalAlignment.Left;
         box.Text = get().ToString();
         box.TextChanged += (_, _) =>
         {
@@ -110,7 +110,7 @@ public sealed class RuleEditor
         // By default a new choice rebuilds the panel, because many choices change which rows
         // exist.
         var c = Kit.Choice(options, current, v => { set(v); _changed(); if (rebuilds) _rebuild(); });
-        c.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+        c.HorizontalAlignment = HorizontalAlignment.Stretch;
         return c;
     }
 
@@ -132,7 +132,7 @@ public sealed class RuleEditor
 
     void PlaceRows(bool separator, bool whole)
     {
-        var opts = new System.Collections.Generic.List<string>
+        var opts = new List<string>
         {
             "At the start", "At the end", "Counted from the start", "Counted from the end",
         };
@@ -274,7 +274,7 @@ public sealed class RuleEditor
                 var photo = new[] { "taken", "make", "model", "dimensions" };
                 Row("Detail", Choice(new[] { "Date taken", "Camera make", "Camera model", "Dimensions (width x height)" },
                     Math.Max(0, Array.IndexOf(photo, _r.Field)), v => _r.Field = photo[v], rebuilds: true));
-                bool date = _r.Field is "make" or "model" or "dimensions" ? false : true;
+                bool date = _r.Field is not ("make" or "model" or "dimensions");
                 if (date) FormatRows();
                 PlaceRows(separator: true, whole: true);
                 MissingRows(date ? "no date taken" : "no such detail", date);
@@ -350,10 +350,10 @@ public sealed class RuleEditor
                 list.VerticalContentAlignment = VerticalAlignment.Top;
                 list.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
                 list.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
-                list.FontFamily = new System.Windows.Media.FontFamily("Consolas");
+                list.FontFamily = new FontFamily("Consolas");
                 Row("", list);
                 var load = Kit.Ghost("Load from a file…");
-                load.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+                load.HorizontalAlignment = HorizontalAlignment.Left;
                 load.Click += (_, _) =>
                 {
                     var d = new OpenFileDialog { Filter = "Lists (*.csv;*.txt;*.tsv)|*.csv;*.txt;*.tsv|All files (*.*)|*.*" };
