@@ -11,7 +11,7 @@ namespace Moniker.Core;
 public sealed class Engine
 {
     /// <summary>How long the whole set of rules may spend on one name.</summary>
-    private static readonly TimeSpan PatternLimit = TimeSpan.FromMilliseconds(300);
+    internal static readonly TimeSpan PatternLimit = TimeSpan.FromMilliseconds(300);
 
     /// <summary>Brackets and the spaces immediately before them, for Clean up.</summary>
     private static readonly Regex BracketPattern = new(@"\s*(\([^()]*\)|\[[^\[\]]*\]|\{[^{}]*\})",

@@ -451,7 +451,7 @@ public sealed class RuleEditor
                 var rx = new System.Text.RegularExpressions.Regex(_r.Text,
                     System.Text.RegularExpressions.RegexOptions.CultureInvariant |
                     (_r.MatchCase ? 0 : System.Text.RegularExpressions.RegexOptions.IgnoreCase),
-                    TimeSpan.FromMilliseconds(300));
+                    Engine.PatternLimit);
                 var found = rx.Matches(input);
                 int next = 0;
                 int used = 0;
