@@ -240,11 +240,11 @@ public sealed class TrialEndedScreen : Grid
         }
 
         var lead = $"The last rename was on {when}, in {batch.Folder}: {Fmt.Count(batch.Files, "file", "files")}. ";
-        var rule = skipped == 0
+        var outcome = skipped == 0
             ? "All of them are still where Moniker left them, and each gets back exactly the name it had."
             : $"{Fmt.Count(safe, "file is", "files are")} still where Moniker left {(safe == 1 ? "it" : "them")} and will get the old {(safe == 1 ? "name" : "names")} back; {skipped:N0} will be left alone and listed.";
 
-        if (!Dialog.Confirm(owner, "Undo the last rename?", lead + rule, "Undo"))
+        if (!Dialog.Confirm(owner, "Undo the last rename?", lead + outcome, "Undo"))
         {
             return;
         }

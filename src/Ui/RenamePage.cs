@@ -314,10 +314,10 @@ public sealed class RenamePage : PageBase {
             Content = _cards, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
         };
-        var riverHead = new DockPanel { Margin = Gap(14, 0, 0, 0) };
+        var rulesPane = new DockPanel { Margin = Gap(14, 0, 0, 0) };
         DockPanel.SetDock(controls, Dock.Top);
-        riverHead.Children.Add(controls);
-        riverHead.Children.Add(scroll);
+        rulesPane.Children.Add(controls);
+        rulesPane.Children.Add(scroll);
 
         _resolve.IsChecked = Session.Options.AutoResolve;
         _resolve.Click += (_, _) => { Session.Options.AutoResolve = _resolve.IsChecked == true; Session.Touch(); };
@@ -379,8 +379,8 @@ public sealed class RenamePage : PageBase {
         pane.ColumnDefinitions.Add(new ColumnDefinition());
         pane.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(430) });
         pane.Children.Add(left);
-        riverHead.SetValue(Grid.ColumnProperty, 1);
-        pane.Children.Add(riverHead);
+        rulesPane.SetValue(Grid.ColumnProperty, 1);
+        pane.Children.Add(rulesPane);
 
         var outer = new DockPanel();
         footer.SetValue(DockPanel.DockProperty, Dock.Bottom);
