@@ -124,10 +124,10 @@ public sealed class RuleEditor
         // and any other part is shown as "The name".
         int cur = withExtensionOnly ? (int)_r.Part
                                     : _r.Part == Part.Both ? 1 : 0;
-        // The short list has no extension entry, so its index 1 stands for Part value 2. For
-        // example, picking "The name and the extension together" stores (Part)2, and picking "The
-        // name" stores (Part)0.
-        Row("Apply to", Choice(opts, cur, v => _r.Part = (Part)(withExtensionOnly ? v : v == 1 ? 2 : 0), rebuilds: false));
+        // The short list has no extension entry, so its index 1 stands for Part.Both. For example,
+        // picking "The name and the extension together" stores Part.Both, and picking "The name"
+        // stores Part.Name.
+        Row("Apply to", Choice(opts, cur, v => _r.Part = withExtensionOnly ? (Part)v : v == 1 ? Part.Both : Part.Name, rebuilds: false));
     }
 
     void PlaceRows(bool separator, bool whole)
