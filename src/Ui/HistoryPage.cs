@@ -123,10 +123,8 @@ public sealed class HistoryPage : PageBase
             actions.Children.Add(load);
             actions.Children.Add(show);
 
-            var note = batch.Mode == ActionMode.Copy
-                ? Kit.T("A copy leaves the originals as they were, so there is nothing to undo.", 12, Kit.Faint, wrap: true)
-                : null;
-            if (note != null) ruleList.Children.Add(note);
+            if (batch.Mode == ActionMode.Copy)
+                ruleList.Children.Add(Kit.T("A copy leaves the originals as they were, so there is nothing to undo.", 12, Kit.Faint, wrap: true));
 
             var card = Kit.Card(Kit.Stack(3, head, where, stateLine, ruleList, actions, files), 14);
             card.Margin = new Thickness(0, 0, 0, 10);

@@ -161,9 +161,7 @@ public sealed class RenamePage : PageBase {
         _addRule = new ComboBox { Tag = "Add a rule…", Width = 150 };
         _presets = new ComboBox { Tag = "Presets…", Width = 130 };
 
-        // Extras[0] is assigned first because the field must hold a value before the saved setting
-        // is looked up; an unknown saved name falls back to the same column.
-        _column = Extras[0];
+        // An unknown saved name falls back to the first column.
         var settings = Session.Data.LoadSettings();
         _column = Extras.FirstOrDefault(c => c.Name == settings.ExtraColumn) ?? Extras[0];
 
